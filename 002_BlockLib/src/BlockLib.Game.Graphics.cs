@@ -2,8 +2,6 @@ using System;
 using PixelEngine;
 using Microsoft.Xna.Framework;
 using System.Collections.Generic;
-using PerformanceCounters;
-using PixelEngine.Graphics;
 
 namespace BlockLib {
   /// <summary>

@@ -929,7 +929,7 @@ namespace BlockLib
 
             // Redirecting vertexColoredMeshBuilder means later incremental AddBlock calls write
             // into this model until RenderMesh sets it back.
-            vertexColoredMeshBuilder = new VertexColoredQuadModel(vertexColoredNumQuads);
+            vertexColoredMeshBuilder = new VertexColoredQuadModel(vertexColoredNumQuads, null, false);
             countOnly = false;
             DoCreateVertexColoredModel(scene, sun);
 

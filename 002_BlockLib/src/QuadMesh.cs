@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PixelEngine;
-using PixelEngine.Graphics;
-using PerformanceCounters;
 
 namespace BlockLib {
   /// <summary>

@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using PixelEngine;
 using UnityEngine;
+using Vector2 = Microsoft.Xna.Framework.Vector2;
 
 #pragma warning disable 618
 

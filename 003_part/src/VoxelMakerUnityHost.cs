@@ -70,7 +70,7 @@ public class VoxelMakerUnityHost : UnityHost
     //do this after setting Store type since the input is different when Stores are involved
     var mouse = new GameObject("MouseHandler");
     // The handler is made after the store type is set, since input depends on the store.
-    MouseHander = mouse.AddComponent<PixelEngine.UnityMouseHandler>();
+    MouseHander = mouse.AddComponent<UnityMouseHandler>();
 
     //see above code for Amazon
     PixGame.SupportsTouch = androidSupportsTouch;
