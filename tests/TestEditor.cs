@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using BlockEdit;
 using Example;
+using Microsoft.Xna.Framework;
+using PixelEngine;
 using Xunit;
 
 // The engine and the editor keep their state in statics, so one program runs at a time.
@@ -20,6 +23,7 @@ namespace Tests
             ownsFolder = dataPath == null;
             DataPath = dataPath ?? NewFolder();
             Player = new Player(DataPath, 960, 540, output);
+            Player.Frame();
         }
 
         public string DataPath { get; private set; }
@@ -50,6 +54,48 @@ namespace Tests
         {
             return Path.Combine(DataPath, path);
         }
+
+        /// <summary>"X Y": the window pixel where a world point is seen now.</summary>
+        public static string At(float x, float y, float z)
+        {
+            var camera = Editor.Camera;
+            var clip = Vector4.Transform(new Vector4(x, y, z, 1), camera.GetViewMatrix() * camera.GetProjectionMatrix());
+            float scale = PixGame.ScreenScale;
+            return (int)((clip.X / clip.W + 1) / 2 * PixGame.Instance.ScreenWidth * scale) + " " +
+                (int)((1 - clip.Y / clip.W) / 2 * PixGame.Instance.ScreenHeight * scale);
+        }
+
+        /// <summary>"X Y": the window pixel of the middle of a palette swatch on the page shown.</summary>
+        public static string Swatch(int index)
+        {
+            var layout = Editor.PaletteInterface.ContentLayout;
+            float scale = PixGame.ScreenScale;
+            return (int)((layout.Offset.X + 12 * (index % 4) + 6) * scale) + " " + (int)((layout.Offset.Y + 12 * (index / 4) + 6) * scale);
+        }
+
+        /// <summary>"X Y": the middle of the index-th element whose screen line starts so.</summary>
+        public static string Centre(string screen, string start, int index = 0)
+        {
+            var line = screen.Split('\n').Where(l => l.StartsWith(start)).ElementAt(index);
+            var rect = line.Substring(line.LastIndexOf(' ') + 1).Split(',').Select(int.Parse).ToArray();
+            return (rect[0] + rect[2] / 2) + " " + (rect[1] + rect[3] / 2);
+        }
+
+        public static int Block(int x, int y, int z)
+        {
+            return Editor.Model.Blocks[x][y][z];
+        }
+
+        public static int BlockCount()
+        {
+            return Editor.Model.Blocks.SelectMany(p => p).SelectMany(r => r).Count(b => b > 0);
+        }
+
+        /// <summary>Fills a 4 x 1 x 4 floor of colour 1 from (5, 0, 8) to (8, 0, 11) with the Select tool.</summary>
+        public static readonly string[] Floor =
+        {
+            "click Select", "key Space", "key Left", "key Left", "key Left", "key Up", "key Up", "key Up", "click SelectionFill",
+        };
 
         public void Dispose()
         {

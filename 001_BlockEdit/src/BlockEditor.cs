@@ -206,10 +206,6 @@ namespace BlockEdit
 
         private void SetTool(EToolMode mode)
         {
-            if (CurrentEditTool != null)
-            {
-                CurrentEditTool.CancelDrag();
-            }
             CurrentEditTool = tools[mode];
             CurrentEditTool.Reset();
             toolPanel.Children.Clear();

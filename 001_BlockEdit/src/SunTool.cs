@@ -25,6 +25,10 @@ namespace BlockEdit {
       sunInclination = new LeftRightAngleEditor("SunInclination") {HorizontalAlignment = EHorizontalAlignment.Right};
       sunInclination.MaxValue = 90;
       ToolUI.Children.Add(sunInclination);
+      var buttonStack = new HorizontalStack{HorizontalAlignment = EHorizontalAlignment.Center};
+      ToolUI.Children.Add(buttonStack);
+      buttonStack.Children.Add(new ImageTouchButton("UpdateLighting", "UpdateLighting"));
+      buttonStack.Children.Add(new ImageTouchButton("ShowHelp", "Help"));
       UpdateValues();
     }
     #endregion

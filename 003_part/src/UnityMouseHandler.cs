@@ -27,8 +27,9 @@ public class UnityMouseHandler : MonoBehaviour
     {
       PixGame.InputManager.HandleTouch(PixGame.Instance.UserInterface, touch);
     }
-    // After each frame the touch drops to Released, so a press, drag or lift is sent once.
-    touch.TouchState = EPixTouchState.Released;
+    // After each frame the touch goes on as Held, so a press or drag is sent once and a held
+    // mouse stays one touch until the lift (Lost) ends it.
+    touch.TouchState = EPixTouchState.Held;
     haveEvent = false;
   }
 
