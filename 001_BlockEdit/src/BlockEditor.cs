@@ -18,6 +18,7 @@ namespace BlockEdit
         private const float DefaultLeftRightRotation = 0.6f;
         private const float DefaultUpDownRotation = 0.45f;
         private const int TextureSampleSize = 4;
+        private const int PaletteBoxSize = 12;
 
         private readonly Dictionary<EToolMode, EditTool> tools = new Dictionary<EToolMode, EditTool>();
         private readonly Dictionary<EToolMode, ToolTouchButton> toolButtons = new Dictionary<EToolMode, ToolTouchButton>();
@@ -70,7 +71,7 @@ namespace BlockEdit
             BlockScene = NewScene(new BlockModel(DefaultModelSize));
 
             ColorPicker = new ColorPicker(64);
-            PaletteInterface = new PaletteInterface(4, 8, 8, 12);
+            PaletteInterface = new PaletteInterface(4, 8, 8, PaletteBoxSize);
             tools[EToolMode.Draw] = new DrawTool();
             tools[EToolMode.Select] = new SelectTool();
             tools[EToolMode.Paint] = new PaintTool();
@@ -133,20 +134,29 @@ namespace BlockEdit
             top.Children.Add(new ImageTouchButton("CenterOnCursor", "CameraCenterCursor"));
             top.Children.Add(new ImageTouchButton("MainMenu", "MainMenu"));
 
-            // Right: the palette over the cursor pad.
-            var right = new VerticalStack
+            // Top right: the palette, held by its left edge, since the selection highlight it
+            // places by padding widens it toward the right.
+            var paletteColumn = new Dock
             {
+                Width = PaletteInterface.Columns * PaletteBoxSize + 24 * scale,
                 HorizontalAlignment = EHorizontalAlignment.Right,
                 HorizontalPadding = 4 * scale,
                 VerticalPadding = 4 * scale,
-                ChildSpacing = 2 * scale,
             };
-            screen.Children.Add(right);
-            var palettePanel = new Panel { HorizontalAlignment = EHorizontalAlignment.Right };
+            screen.Children.Add(paletteColumn);
+            var palettePanel = new Panel();
             palettePanel.Children.Add(PaletteInterface);
-            right.Children.Add(palettePanel);
-            cursorInterface = new CursorInterface(1) { HorizontalAlignment = EHorizontalAlignment.Right };
-            right.Children.Add(cursorInterface);
+            paletteColumn.Children.Add(palettePanel);
+
+            // Bottom right: the cursor pad.
+            cursorInterface = new CursorInterface(1)
+            {
+                HorizontalAlignment = EHorizontalAlignment.Right,
+                VerticalAlignment = EVerticalAlignment.Bottom,
+                HorizontalPadding = 4 * scale,
+                VerticalPadding = 4 * scale,
+            };
+            screen.Children.Add(cursorInterface);
 
             modeText = new TextBlock
             {
