@@ -93,7 +93,7 @@ namespace PixelEngine
 
     /// <summary>
     /// Down while either key is down. With a Modifier it needs that key held too; without one it
-    /// fires only while Ctrl is up (unless it is a Ctrl mapping itself).
+    /// fires only while Ctrl is up.
     /// </summary>
     public class KeyMapping : InputMapping
     {
@@ -116,8 +116,7 @@ namespace PixelEngine
         {
             if (!keys.Contains(key) && !keys.Contains(key2)) return false;
             if (Modifier.HasValue) return keys.Contains(Modifier.Value);
-            bool isCtrl = key == PixInputKey.Ctrl || key == PixInputKey.CtrlRight;
-            return isCtrl || !(keys.Contains(PixInputKey.Ctrl) || keys.Contains(PixInputKey.CtrlRight));
+            return !keys.Contains(PixInputKey.Ctrl) && !keys.Contains(PixInputKey.CtrlRight);
         }
     }
 
