@@ -208,14 +208,6 @@ namespace Tests
             }
         }
 
-        /// <summary>"X Y" of a point in the colour picker's square or hue strip, from 0 to 1 across its content.</summary>
-        private static string InPicker<T>(float x, float y) where T : UIElement
-        {
-            var layout = PixGame.Instance.UserInterface.VisibleElements().OfType<T>().First().ContentLayout;
-            float scale = PixGame.ScreenScale;
-            return (int)((layout.Offset.X + 1 + x * (layout.Width - 2)) * scale) + " " + (int)((layout.Offset.Y + 1 + y * (layout.Height - 2)) * scale);
-        }
-
         [Fact]
         public void PaletteSelectsPagesAndEditsColours()
         {

@@ -24,8 +24,7 @@ namespace Tests
             {
                 editor.Run("tap " + Swatch(2), "key Space", "key Right", "key Space", "key Shift Left", "wait 0.3");
                 editor.Run("tap " + Swatch(5), "tap " + Swatch(5), "click Edit Color");
-                var picker = PixGame.Instance.UserInterface.VisibleElements().OfType<SaturationValuePicker>().First().ContentLayout;
-                editor.Run("tap " + (int)((picker.Offset.X + 2) * 2) + " " + (int)((picker.Offset.Y + picker.Height - 2) * 2), "click Select");
+                editor.Run("tap " + InPicker<SaturationValuePicker>(0, 1), "click Select");
                 var palette = (PixColor[])Editor.Model.Palette.Clone();
 
                 Assert.Contains("Please enter a name", editor.Run("click MainMenu", "click Save Model As", "click SaveAs", "type ?*/", "screen"));
@@ -104,8 +103,7 @@ namespace Tests
                 var saved = (PixColor[])Editor.Model.Palette.Clone();
 
                 editor.Run("tap " + Swatch(0), "tap " + Swatch(0), "click Edit Color");
-                var picker = PixGame.Instance.UserInterface.VisibleElements().OfType<SaturationValuePicker>().First().ContentLayout;
-                editor.Run("tap " + (int)((picker.Offset.X + 2) * 2) + " " + (int)((picker.Offset.Y + picker.Height - 2) * 2), "click Select");
+                editor.Run("tap " + InPicker<SaturationValuePicker>(0, 1), "click Select");
                 Assert.NotEqual(saved[0], Editor.Model.Palette[0]);
                 var dark = Editor.Model.MeshBuilder.VertexBuffers[0].GetVertex(0).Color;
 

@@ -81,6 +81,14 @@ namespace Tests
             return (rect[0] + rect[2] / 2) + " " + (rect[1] + rect[3] / 2);
         }
 
+        /// <summary>"X Y" of a point in the colour picker's square or hue strip, from 0 to 1 across its content.</summary>
+        public static string InPicker<T>(float x, float y) where T : UIElement
+        {
+            var layout = PixGame.Instance.UserInterface.VisibleElements().OfType<T>().First().ContentLayout;
+            float scale = PixGame.ScreenScale;
+            return (int)((layout.Offset.X + 1 + x * (layout.Width - 2)) * scale) + " " + (int)((layout.Offset.Y + 1 + y * (layout.Height - 2)) * scale);
+        }
+
         public static int Block(int x, int y, int z)
         {
             return Editor.Model.Blocks[x][y][z];
