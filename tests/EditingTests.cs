@@ -221,19 +221,20 @@ namespace Tests
             }
             using (var editor = new TestEditor(data))
             {
-                editor.Run("tap " + Swatch(3), "key Space");
+                var swatch = Swatch(3).Split(' ').Select(int.Parse).ToArray();
+                editor.Run("tap " + Swatch(3), "tap " + (swatch[0] + 24) + " " + swatch[1], "key Space");
                 Assert.Equal(4, Block(8, 0, 8));
 
                 editor.Run("down " + Swatch(3), "wait 0.7", "up " + Swatch(3), "click Edit Color");
-                editor.Run("tap " + InPicker<HuePicker>(0.5f, 0), "tap " + InPicker<SaturationValuePicker>(1, 0), "click Select");
-                var red = Editor.Model.Palette[3];
-                Assert.True(red.R > 150 && red.G < red.R / 2 && red.B < red.R / 2);
+                editor.Run("tap " + InPicker<HuePicker>(0.5f, 0.5f), "tap " + InPicker<SaturationValuePicker>(0.9f, 0.1f), "click Select");
+                var picked = Editor.Model.Palette[3];
+                AssertPicked(picked, 178, 0.9f, 0.9f);
                 var vertex = Editor.Model.MeshBuilder.VertexBuffers[0].GetVertex(0).Color;
-                Assert.True(vertex.R > vertex.G);
+                Assert.True(vertex.G > vertex.R);
 
                 editor.Run("tap " + Swatch(3), "tap " + Swatch(3), "click Edit Color");
                 editor.Run("tap " + InPicker<SaturationValuePicker>(0, 1), "click Cancel");
-                Assert.Equal(red, Editor.Model.Palette[3]);
+                Assert.Equal(picked, Editor.Model.Palette[3]);
 
                 editor.Run("click MainMenu", "click Import", "click big.vox");
                 Assert.Equal(256, Editor.Model.Palette.Length);
@@ -301,9 +302,9 @@ namespace Tests
                 Assert.Equal(0.21f, Editor.Sun.AmbientBase, 3);
                 var label = Centre(screen, "text \"Background Color\"").Split(' ').Select(int.Parse).ToArray();
                 editor.Run("tap " + (label[0] + 96 + 8 + 16) + " " + label[1]);
-                editor.Run("tap " + InPicker<SaturationValuePicker>(1, 0), "click Select");
+                editor.Run("tap " + InPicker<HuePicker>(0.5f, 0.5f), "tap " + InPicker<SaturationValuePicker>(0.9f, 0.1f), "click Select");
                 Assert.Equal(255, Editor.BlockScene.BackgroundColor.A);
-                Assert.True(Editor.BlockScene.BackgroundColor.R > 100);
+                AssertPicked(Editor.BlockScene.BackgroundColor, 178, 0.9f, 0.9f);
                 colors = MeshColors();
                 editor.Run("click Continue");
                 Assert.DoesNotContain("Background Color", editor.Screen());

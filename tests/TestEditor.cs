@@ -86,7 +86,18 @@ namespace Tests
         {
             var layout = PixGame.Instance.UserInterface.VisibleElements().OfType<T>().First().ContentLayout;
             float scale = PixGame.ScreenScale;
-            return (int)((layout.Offset.X + 1 + x * (layout.Width - 2)) * scale) + " " + (int)((layout.Offset.Y + 1 + y * (layout.Height - 2)) * scale);
+            return (int)((layout.Offset.X + Math.Min(x * layout.Width, layout.Width - 1)) * scale) + " " +
+                (int)((layout.Offset.Y + Math.Min(y * layout.Height, layout.Height - 1)) * scale);
+        }
+
+        /// <summary>A colour's hue (degrees), saturation and brightness, each to within one step of the picker's 64-pixel strip and square.</summary>
+        public static void AssertPicked(PixColor color, float hue, float saturation, float brightness)
+        {
+            float h, s, b;
+            color.GetHSV(out h, out s, out b);
+            Assert.InRange(h * 360, hue - 360 / 64f, hue + 360 / 64f);
+            Assert.InRange(s, saturation - 1 / 64f, saturation + 1 / 64f);
+            Assert.InRange(b, brightness - 1 / 64f, brightness + 1 / 64f);
         }
 
         public static int Block(int x, int y, int z)

@@ -134,19 +134,15 @@ namespace BlockEdit
             top.Children.Add(new ImageTouchButton("CenterOnCursor", "CameraCenterCursor"));
             top.Children.Add(new ImageTouchButton("MainMenu", "MainMenu"));
 
-            // Top right: the palette, held by its left edge, since the selection highlight it
-            // places by padding widens it toward the right.
-            var paletteColumn = new Dock
+            // Top right: the palette.
+            var palettePanel = new Panel
             {
-                Width = PaletteInterface.Columns * PaletteBoxSize + 24 * scale,
                 HorizontalAlignment = EHorizontalAlignment.Right,
                 HorizontalPadding = 4 * scale,
                 VerticalPadding = 4 * scale,
             };
-            screen.Children.Add(paletteColumn);
-            var palettePanel = new Panel();
             palettePanel.Children.Add(PaletteInterface);
-            paletteColumn.Children.Add(palettePanel);
+            screen.Children.Add(palettePanel);
 
             // Bottom right: the cursor pad.
             cursorInterface = new CursorInterface(1)

@@ -50,6 +50,8 @@ namespace PixelEngine
     /// An element's size is its Width/Height when set, else its content's, plus its padding on
     /// each side. It places itself in the slot its parent gives it by its alignment (Left/Top by
     /// default; Stretch fills the slot). A plain element lays its children out as a Dock does.
+    /// A Dock is as large as its first child: the children after it lie over it (a frame, or a
+    /// cursor placed by its padding) and do not change its size.
     /// </summary>
     public class UIElement
     {
@@ -194,6 +196,11 @@ namespace PixelEngine
 
     public class Dock : UIElement
     {
+        internal override Vector2 MeasureContent()
+        {
+            var first = VisibleChildren.FirstOrDefault();
+            return first == null ? Vector2.Zero : first.DesiredSize;
+        }
     }
 
     public class UIElementWrapper : UIElement
