@@ -97,6 +97,8 @@ namespace Tests
 
                 editor.Run("key Space", "key Right", "key Right", "click SelectionSwitchCorner");
                 Assert.Equal((5, 7), (Editor.CursorX, Editor.SelectionStartX));
+                editor.Run("key Ctrl H");
+                Assert.Equal((7, 5), (Editor.CursorX, Editor.SelectionStartX));
                 editor.Run("key Ctrl X");
                 Assert.Equal(13, BlockCount());
                 Assert.Equal(3, Editor.CopyModel.XSize);
@@ -173,6 +175,17 @@ namespace Tests
                 editor.Run("key Ctrl Z");
                 Assert.Equal(0, BlockCount());
                 editor.Run("click Undo");
+                Assert.Equal(0, BlockCount());
+
+                // After a resize to width 12, the step that added (13, 0, 8) is put back without that cell.
+                editor.Run("key Space");
+                editor.Run(Enumerable.Repeat("key Right", 6).ToArray());
+                editor.Run("key Space", "click MainMenu", "click Resize Model");
+                var width = Centre(editor.Screen(), "button image=ArrowLeft");
+                editor.Run(Enumerable.Repeat("tap " + width, 4).ToArray());
+                editor.Run("click Resize", "key Ctrl Z");
+                Assert.Equal((12, 1, 3), (Editor.Model.XSize, BlockCount(), Block(7, 0, 8)));
+                editor.Run("key Ctrl Z");
                 Assert.Equal(0, BlockCount());
             }
         }

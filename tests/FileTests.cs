@@ -114,6 +114,18 @@ namespace Tests
                 editor.Run("click MainMenu", "click New Model", "click Create", "click Load New", "click warm");
                 Assert.Equal(saved, Editor.Model.Palette);
                 Assert.Equal(0, BlockCount());
+
+                // A shorter palette replaces the first colours of a longer one; a block of colour 200 keeps its colour.
+                var model = new BlockModel(2);
+                model.Blocks[0][0][0] = 200;
+                Directory.CreateDirectory(editor.File("ExportImport"));
+                using (var stream = File.Create(editor.File("ExportImport/big.vox")))
+                    VoxFileFormat.ExportMagicaFile(model, stream);
+                editor.Run("click MainMenu", "click Import", "click big.vox");
+                var imported = Editor.Model.Palette;
+                editor.Run("click MainMenu", "click Load Palette", "click warm");
+                Assert.Equal(saved.Concat(imported.Skip(16)), Editor.Model.Palette);
+                Assert.Equal(1, BlockCount());
             }
         }
 

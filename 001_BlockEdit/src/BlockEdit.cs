@@ -155,6 +155,7 @@ namespace BlockEdit
             PixGame.InputManager.AddMappingAlias("UseDefaultPalette", "MainButtonTop");
             PixGame.InputManager.AddMappingAlias("UseDefaultPalette", "MainButtonLeft");
             PixGame.InputManager.AddMappingAlias("LoadNewPalette", "MainButtonTop");
+            PixGame.InputManager.AddMappingAlias("SelectionSwitchCorner", "SelectionAnchor");
 
             base.AddSound("MenuSelect");
             base.AddSound("MenuBack");

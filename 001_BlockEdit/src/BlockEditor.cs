@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BlockLib;
 using Microsoft.Xna.Framework;
 using PixelEngine;
@@ -424,7 +425,10 @@ namespace BlockEdit
             Model.ReAddBlock(x, y, z, color);
         }
 
-        /// <summary>Puts back the blocks of the last group that changed any, newest first.</summary>
+        /// <summary>
+        /// Puts back the blocks of the last group that changed any, newest first; cells a resize
+        /// left outside the model are skipped.
+        /// </summary>
         public void Undo()
         {
             while (undoGroups.Count > 0 && undoGroups[undoGroups.Count - 1].Count == 0)
@@ -438,7 +442,8 @@ namespace BlockEdit
             Model.UpdateDirtyBlocks();
             for (int i = group.Count - 1; i >= 0; i--)
             {
-                Model.UpdateBlock(group[i].X, group[i].Y, group[i].Z, group[i].Color);
+                if (group[i].X < Model.XSize && group[i].Y < Model.YSize && group[i].Z < Model.ZSize)
+                    Model.UpdateBlock(group[i].X, group[i].Y, group[i].Z, group[i].Color);
             }
         }
 
@@ -543,7 +548,9 @@ namespace BlockEdit
                     ShowContinuePopup("The palette could not be read.");
                     return;
                 }
-                Model.Palette = scene.Model.Palette;
+                // The loaded colours replace the first ones; those past its end stay, so every
+                // block keeps a colour.
+                Model.Palette = scene.Model.Palette.Concat(Model.Palette.Skip(scene.Model.Palette.Length)).ToArray();
                 PaletteInterface.SetColors(Model.Palette);
                 UpdateModel();
             });
