@@ -225,13 +225,9 @@ namespace Tests
         public void PaletteSelectsPagesAndEditsColours()
         {
             var data = NewFolder();
-            Directory.CreateDirectory(Path.Combine(data, "ExportImport"));
-            using (var stream = File.Create(Path.Combine(data, "ExportImport", "big.vox")))
-            {
-                var model = new BlockModel(2);
-                model.Blocks[0][0][0] = 40;
-                VoxFileFormat.ExportMagicaFile(model, stream);
-            }
+            var model = new BlockModel(2);
+            model.Blocks[0][0][0] = 40;
+            WriteImport(data, model);
             using (var editor = new TestEditor(data))
             {
                 var swatch = Swatch(3).Split(' ').Select(int.Parse).ToArray();
@@ -263,9 +259,7 @@ namespace Tests
         public void NewModelAndResize()
         {
             var data = NewFolder();
-            Directory.CreateDirectory(Path.Combine(data, "ExportImport"));
-            using (var stream = File.Create(Path.Combine(data, "ExportImport", "big.vox")))
-                VoxFileFormat.ExportMagicaFile(new BlockModel(16), stream);
+            WriteImport(data, new BlockModel(16));
             using (var editor = new TestEditor(data))
             {
                 editor.Run("key Space", "key Right", "key Right", "key Space");

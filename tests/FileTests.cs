@@ -118,9 +118,7 @@ namespace Tests
                 // A shorter palette replaces the first colours of a longer one; a block of colour 200 keeps its colour.
                 var model = new BlockModel(2);
                 model.Blocks[0][0][0] = 200;
-                Directory.CreateDirectory(editor.File("ExportImport"));
-                using (var stream = File.Create(editor.File("ExportImport/big.vox")))
-                    VoxFileFormat.ExportMagicaFile(model, stream);
+                WriteImport(editor.DataPath, model);
                 editor.Run("click MainMenu", "click Import", "click big.vox");
                 var imported = Editor.Model.Palette;
                 editor.Run("click MainMenu", "click Load Palette", "click warm");

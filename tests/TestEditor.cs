@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using BlockEdit;
+using BlockLib;
 using Example;
 using Microsoft.Xna.Framework;
 using PixelEngine;
@@ -53,6 +54,14 @@ namespace Tests
         public string File(string path)
         {
             return Path.Combine(DataPath, path);
+        }
+
+        /// <summary>Writes the model as the MagicaVoxel file ExportImport/big.vox of a save folder, for Import.</summary>
+        public static void WriteImport(string dataPath, BlockModel model)
+        {
+            Directory.CreateDirectory(Path.Combine(dataPath, "ExportImport"));
+            using (var stream = System.IO.File.Create(Path.Combine(dataPath, "ExportImport", "big.vox")))
+                VoxFileFormat.ExportMagicaFile(model, stream);
         }
 
         /// <summary>"X Y": the window pixel where a world point is seen now.</summary>
