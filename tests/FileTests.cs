@@ -124,6 +124,12 @@ namespace Tests
                 editor.Run("click MainMenu", "click Load Palette", "click warm");
                 Assert.Equal(saved.Concat(imported.Skip(16)), Editor.Model.Palette);
                 Assert.Equal(1, BlockCount());
+
+                // A longer palette replaces the model's whole.
+                var big = Editor.Model.Palette;
+                editor.Run("click MainMenu", "click Save Palette", "click SaveAs", "type big");
+                editor.Run("click MainMenu", "click New Model", "click Create", "click Load New", "click big");
+                Assert.Equal(big, Editor.Model.Palette);
             }
         }
 

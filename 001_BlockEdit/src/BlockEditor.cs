@@ -548,9 +548,10 @@ namespace BlockEdit
                     ShowContinuePopup("The palette could not be read.");
                     return;
                 }
-                // The loaded colours replace the first ones; those past its end stay, so every
-                // block keeps a colour.
-                Model.Palette = scene.Model.Palette.Concat(Model.Palette.Skip(scene.Model.Palette.Length)).ToArray();
+                // A palette at least as long replaces the model's whole; a shorter one replaces the
+                // first colours and those past its end stay, so every block keeps a colour.
+                var loaded = scene.Model.Palette;
+                Model.Palette = loaded.Length >= Model.Palette.Length ? loaded : loaded.Concat(Model.Palette.Skip(loaded.Length)).ToArray();
                 PaletteInterface.SetColors(Model.Palette);
                 UpdateModel();
             });
