@@ -39,6 +39,17 @@ namespace Tests
                 editor.Run("click ToolMainAction");
                 Assert.Equal(before, Block(x0, y0, z0));
 
+                // Holding the action while the cursor moves writes, or clears, each cell on the way in one undo step.
+                var action = Centre(editor.Screen(), "button name=ToolMainAction");
+                editor.Run("click DrawModeAdd", "key PageUp", "down " + action, "wait 0.1", "key Right", "key Right", "up " + action);
+                Assert.Equal(25, BlockCount());
+                editor.Run("key Ctrl Z");
+                Assert.Equal(22, BlockCount());
+                editor.Run("click DrawModeDelete", "key PageDown", "key PageDown", "down " + action, "wait 0.1", "key Left", "key Left", "up " + action);
+                Assert.Equal(20, BlockCount());
+                editor.Run("key Ctrl Z");
+                Assert.Equal(22, BlockCount());
+
                 Assert.Contains("Add mode: Tap to add a block", editor.Run("click ShowHelp", "screen"));
                 Assert.DoesNotContain("Add mode:", editor.Run("click Continue", "screen"));
             }

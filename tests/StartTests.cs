@@ -39,8 +39,8 @@ namespace Tests
             var data = TestEditor.NewFolder();
             var voxModel = new BlockModel(2, 3, 4);
             voxModel.Blocks[1][2][3] = 6;
-            Directory.CreateDirectory(Path.Combine(data, "Models", "Sub"));
-            foreach (var path in new[] { "Models/car.vox", "Models/Sub/boat.vox" })
+            Directory.CreateDirectory(Path.Combine(data, "Models", "Sub.vox"));
+            foreach (var path in new[] { "Models/car.vox", "Models/Sub.vox/boat.vox" })
                 using (var stream = File.Create(Path.Combine(data, path)))
                     VoxFileFormat.SaveFile(voxModel, stream);
             File.WriteAllText(Path.Combine(data, "Models/fake.vox"), "not vox data");
@@ -55,9 +55,10 @@ namespace Tests
                 Assert.True(File.Exists(editor.File("Models/SampleModels/MikesMetroMinis/Vehicles/vehpolice1.vmk")));
                 Assert.Equal("edited", File.ReadAllText(editor.File("Models/SampleModels/Scenes/Dots.vmk")));
 
-                Assert.Empty(Directory.GetFiles(editor.File("Models"), "*.vox", SearchOption.AllDirectories));
+                // A .vox that does not convert stays; the rest are replaced by .vmk files beside them.
+                Assert.Equal(new[] { editor.File("Models/fake.vox") }, Directory.GetFiles(editor.File("Models"), "*.vox", SearchOption.AllDirectories));
                 Assert.False(File.Exists(editor.File("Models/fake.vmk")));
-                foreach (var path in new[] { "Models/car.vmk", "Models/Sub/boat.vmk" })
+                foreach (var path in new[] { "Models/car.vmk", "Models/Sub.vox/boat.vmk" })
                 {
                     var scene = BlockScene.LoadFromXml(path);
                     Assert.Equal((2, 3, 4), (scene.Model.XSize, scene.Model.YSize, scene.Model.ZSize));

@@ -203,8 +203,8 @@ namespace BlockEdit
 
         /// <summary>
         /// Walks the folder tree depth first, converting each subfolder before the files of the
-        /// current folder. Errors are swallowed per file and per folder, so one bad file never
-        /// stops the rest, and startup is never interrupted by conversion.
+        /// current folder. Errors are caught per file (and logged) and per folder, so one bad file
+        /// never stops the rest, and startup is never interrupted by conversion.
         /// </summary>
         private void UpdateVoxModels(string basePath)
         {
@@ -224,19 +224,19 @@ namespace BlockEdit
                         using (Stream inStream = base.OpenSaveFile(fullPath, true, false))
                             blockScene = VoxFileFormat.ReadVoxFile(inStream, true);
 
-                        // The source file is removed once reading finishes without throwing, and a
-                        // .vmk is written only when a scene came back, so a .vox that reads as
-                        // null leaves no file behind.
-                        base.StorageManager.DeleteFile(fullPath);
+                        // A .vmk is written only when a scene came back, and the source file is
+                        // removed only once it is written, so a .vox that reads as null or fails
+                        // to save stays where it was.
                         if(blockScene != null) {
                             // Turns the extension into the new format, e.g. Models/car.vox becomes
                             // Models/car.vmk, which is then picked up as a normal model.
-                            fullPath = fullPath.Replace(".vox", ".vmk");
-                            blockScene.SaveXml(fullPath);
+                            blockScene.SaveXml(Path.ChangeExtension(fullPath, ".vmk"));
+                            base.StorageManager.DeleteFile(fullPath);
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        UnityEngine.Debug.Log(ex.ToString());
                     }
                 }
             }
@@ -297,12 +297,16 @@ namespace BlockEdit
         }
 
         /// <summary>
-        /// Creates only the folder for one group under Models/SampleModels; files are copied
-        /// separately.
+        /// Creates only the folder for one group under Models/SampleModels (and that folder first
+        /// when missing); files are copied separately.
         /// </summary>
         private void CopySampleDir(string subDir)
         {
             string destPath = Path.Combine("Models", "SampleModels");
+            if (!base.StorageManager.DirectoryExists(destPath))
+            {
+                base.StorageManager.CreateDirectory(destPath);
+            }
 
             if (!base.StorageManager.DirectoryExists(Path.Combine(destPath, subDir)))
             {
@@ -339,7 +343,11 @@ namespace BlockEdit
                             if (AppStore.StoreType == EAppStore.Ouya)
                             {
                                 byte[] buffer = new byte[inStream.Length];
-                                inStream.Read(buffer, 0, (int)inStream.Length);
+                                // Read may return fewer bytes than asked, so it is called until
+                                // the buffer is full or the stream ends.
+                                int read = 0, count;
+                                while (read < buffer.Length && (count = inStream.Read(buffer, read, buffer.Length - read)) > 0)
+                                    read += count;
                                 outStream.Write(buffer, 0, (int)inStream.Length);
                             }
                             else

@@ -287,6 +287,7 @@ namespace BlockEdit
 			var tex = PixImage.FromColorData(colorData, renderWidth, renderHeight);
 			
 			var png = tex.Texture.EncodeToPNG();
+			UnityEngine.Object.Destroy(tex.Texture);
 			// The same fixed file name is used every time, so each export overwrites the previous
 			// Screenshot.png.
 			using(var s = PixGame.Instance.StorageManager.OpenSaveFile("Screenshot.png", false, true))

@@ -359,8 +359,8 @@ namespace BlockEdit
 				float y = PixUtil.Clamp(
 					(touch.Position.Y - ContentLayout.Offset.Y) / (float)ContentLayout.Height,
 					0f, 1f);
-				// Scales by 356, so the top of the strip gives hue 356, not 359.
-				colorPicker.SetHue((1 - y) * 356);
+				// Scales by 359, the range the strip and its cursor use, so the top gives hue 359.
+				colorPicker.SetHue((1 - y) * 359);
 			}
 
 			return true;

@@ -155,7 +155,6 @@ namespace BlockEdit
                         if (BlockEditor.Instance.Model.GetBlock(BlockEditor.Instance.CursorX, BlockEditor.Instance.CursorY, BlockEditor.Instance.CursorZ)
                             != BlockEditor.Instance.PaletteInterface.SelectedColorIndex + 1)
                         {
-                            BlockEditor.Instance.BeginUndo();
                             BlockEditor.Instance.UpdateBlock(BlockEditor.Instance.CursorX, BlockEditor.Instance.CursorY, BlockEditor.Instance.CursorZ, (byte)(BlockEditor.Instance.PaletteInterface.SelectedColorIndex + 1));
                         }
                     }
@@ -172,7 +171,6 @@ namespace BlockEdit
                         // left alone.
                         if (BlockEditor.Instance.Model.GetBlock(BlockEditor.Instance.CursorX, BlockEditor.Instance.CursorY, BlockEditor.Instance.CursorZ) > 0)
                         {
-                            BlockEditor.Instance.BeginUndo();
                             BlockEditor.Instance.UpdateBlock(BlockEditor.Instance.CursorX, BlockEditor.Instance.CursorY, BlockEditor.Instance.CursorZ, 0);
                         }
                     }

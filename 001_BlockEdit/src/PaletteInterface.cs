@@ -170,8 +170,8 @@ namespace BlockEdit
 		{
 			int col = (int)(gesture.Position.X - ContentLayout.Offset.X) / boxSize;
 			int row = (int)(gesture.Position.Y - ContentLayout.Offset.Y) / boxSize;
-			// This index is relative to the shown page, not offset by CurrentChunk.
-			int index = col + row * Columns;
+			// Adds the page offset so the gesture maps to the absolute color index.
+			int index = CurrentChunk * Columns * MaxRows + col + row * Columns;
 
 			if (colors != null && index < colors.Length) {
 				switch (gesture.GestureType)

@@ -350,15 +350,15 @@ namespace BlockEdit {
         }
 
         /// <summary>
-        /// Accepts "WxH" in either case, such as "1280X720". Empty text, a wrong number of parts or
-        /// a part that is not a number leaves the resolution unchanged.
+        /// Accepts "WxH" in either case, such as "1280X720". Empty text, a wrong number of parts, a
+        /// part that is not a number or a size below 1 leaves the resolution unchanged.
         /// </summary>
         private void ChangeResolution(string text, object userData) {
             if (!string.IsNullOrEmpty(text)) {
                 string[] parts = text.ToLower().Split('x');
                 if (parts.Length == 2) {
                     int width, height;
-                    if (Int32.TryParse(parts[0], out width) && Int32.TryParse(parts[1], out height)) {
+                    if (Int32.TryParse(parts[0], out width) && Int32.TryParse(parts[1], out height) && width > 0 && height > 0) {
                         SetResolution(width, height);
                     }
                 }

@@ -11,9 +11,10 @@ namespace BlockEdit
 		}
 
 		/// <summary>
-		/// Lays the 64 z-slices of the model out as an 8x8 grid of 64x64 tiles in a 512x512 image.
+		/// Lays the 64 z-slices of the model out as an 8x8 grid of 64x64 tiles in a 512x512 image,
+		/// and returns that image.
 		/// </summary>
-		public void StartRender()
+		public PixColor[] StartRender()
 		{
 			PixColor[] output = new PixColor[512 * 512];
 
@@ -38,6 +39,8 @@ namespace BlockEdit
 					}
 				}
 			}
+
+			return output;
 		}
 
 		public void Draw()

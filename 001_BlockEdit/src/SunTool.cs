@@ -50,7 +50,7 @@ namespace BlockEdit {
       BlockEditor.Instance.Sun.SetRotation(-Utility.ToRadians(sunRotation.Value), Utility.ToRadians(sunInclination.Value));
       if (inputManager.WasClicked("ShowHelp")) {
         PixGame.Instance.PlaySound("MenuSelect");
-        BlockEditor.Instance.ShowContinuePopup("Direct: the amount of light coming directionally\n  from the sun.\n\nAmbient: the amount of light coming indirectly when\n  surfaces are not occluded.\n\nBase: the base amount of light received by all surfaces.");
+        BlockEditor.Instance.ShowContinuePopup("Sun Rotation: the direction the sun shines from,\n  around the model.\n\nSun Inclination: the height of the sun above the\n  horizon, up to 90 degrees.\n\nUpdate Lighting: relights the model with the new\n  sun direction.");
       }
       if (inputManager.WasClicked("UpdateLighting")) {
         PixGame.Instance.PlaySound("MenuSelect");
