@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -126,6 +127,9 @@ namespace Tests
         [InlineData("magica vox")]
         public void ExportWritesTheVerticesAndFacesItStates(string format)
         {
+            // Numbers are written with a decimal point whatever the machine's culture.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var model = TwoBlockModel();
             model.RenderMesh(new Pix3DScene(), new Sun());
             Assert.Equal(10, model.MeshBuilder.NumQuads);
@@ -151,9 +155,11 @@ namespace Tests
                     Assert.Equal(50, lines.Length);
                     Assert.All(lines.Take(40), line => Assert.Equal(format == "ply" ? 6 : 5, line.Split(' ').Length));
                     Assert.All(lines.Skip(40), line => Assert.Matches("^4( \\d+){4}$", line));
+                    Assert.DoesNotContain(",", text);
                     break;
                 case "textured obj":
                     Assert.Equal((40, 40, 10), (Count(text, "^v "), Count(text, "^vt "), Count(text, "^f ")));
+                    Assert.DoesNotContain(",", text);
                     break;
                 case "fbx":
                 case "textured fbx":
@@ -171,6 +177,7 @@ namespace Tests
                     Assert.Equal(model.Blocks, read.Model.Blocks);
                     break;
             }
+            CultureInfo.CurrentCulture = culture;
         }
 
         [Fact]
@@ -193,6 +200,7 @@ namespace Tests
             caster.GetPosition(out x, out y, out z);
             Assert.Equal((2, 2, 2), (x, y, z));
             Assert.Equal(new Vector3(0, 0, -1), caster.GetNormal());
+            Assert.Equal(0, caster.GetEmissiveness());
 
             Assert.True(caster.CastRay(new Ray(new Vector3(2.5f, 9, 4.5f), new Vector3(0, -1, 0)), float.MaxValue));
             caster.GetPosition(out x, out y, out z);
@@ -299,6 +307,12 @@ namespace Tests
         [Fact]
         public void MeshFollowsBlocksAddedAndRemoved()
         {
+            // Before RenderMesh has made the mesh, drawing and exporting a copy still work.
+            var fresh = new BlockModel(2);
+            fresh.Blocks[0][0][0] = 1;
+            fresh.DrawMesh();
+            Assert.Equal(6, fresh.CreateVertexColoredModel(new Pix3DScene(), new Sun()).NumQuads);
+
             var model = new BlockModel(4);
             model.RenderMesh(new Pix3DScene(), new Sun());
             Assert.Empty(VisibleQuads(model));
@@ -318,6 +332,12 @@ namespace Tests
             quads = VisibleQuads(model);
             Assert.Equal(6, quads.Length);
             Assert.All(quads.SelectMany(q => q), v => Assert.InRange(v.X, 2, 3));
+
+            // An exported copy keeps its quads; later edits go to the live mesh.
+            var exported = model.CreateVertexColoredModel(new Pix3DScene(), new Sun());
+            model.UpdateBlock(0, 0, 0, 1);
+            model.UpdateDirtyBlocks();
+            Assert.Equal((6, 12), (exported.NumQuads, VisibleQuads(model).Length));
         }
     }
 }

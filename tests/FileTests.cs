@@ -56,6 +56,9 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(data, "Models", "Trucks", "Big"));
             File.WriteAllText(Path.Combine(data, "Models", "Trucks", "Big", "a.vmk"), "x");
             File.WriteAllText(Path.Combine(data, "Models", "broken.vmk"), "not a model");
+            // Run-length data for 5 blocks in a model of 1.
+            File.WriteAllText(Path.Combine(data, "Models", "damaged.vmk"),
+                "<BlockScene><Model><XSize>1</XSize><YSize>1</YSize><ZSize>1</ZSize><BlockDataRLE>BQE=</BlockDataRLE></Model></BlockScene>");
             File.WriteAllText(Path.Combine(data, "Models", "Alpha.vmk"), "x");
             File.WriteAllText(Path.Combine(data, "Models", "notes.txt"), "x");
             using (var editor = new TestEditor(data))
@@ -63,7 +66,7 @@ namespace Tests
                 editor.Run("key Space", "click MainMenu", "click Open Model", "click New Folder", "type Vans");
                 Assert.True(Directory.Exists(editor.File("Models/Vans")));
                 var entries = Lines(editor, "button text=").Select(l => Regex.Match(l, "text=\"([^\"]*)\"").Groups[1].Value).ToArray();
-                Assert.Equal(new[] { "-> SampleModels", "-> Trucks", "-> Vans", "Alpha", "broken" }, entries);
+                Assert.Equal(new[] { "-> SampleModels", "-> Trucks", "-> Vans", "Alpha", "broken", "damaged" }, entries);
 
                 editor.Run("click -> Trucks");
                 Assert.Contains("text \"Models/Trucks\"", editor.Screen());
@@ -72,6 +75,9 @@ namespace Tests
 
                 editor.Run("click broken");
                 Assert.Contains("The model could not be read.", editor.Screen());
+                editor.Run("click Continue");
+                Assert.Equal(1, BlockCount());
+                Assert.Contains("The model could not be read.", editor.Run("click MainMenu", "click Open Model", "click damaged", "screen"));
                 editor.Run("click Continue");
                 Assert.Equal(1, BlockCount());
 
@@ -144,12 +150,18 @@ namespace Tests
             model.Palette[6] = new PixColor(1, 2, 3);
             using (var stream = File.Create(Path.Combine(data, "ExportImport", "other.vox")))
                 VoxFileFormat.SaveFile(model, stream);
+            // A .vox cut short before its voxels does not read.
+            var bytes = File.ReadAllBytes(Path.Combine(data, "ExportImport", "other.vox"));
+            File.WriteAllBytes(Path.Combine(data, "ExportImport", "cut.vox"), bytes.Take(System.Text.Encoding.ASCII.GetString(bytes).IndexOf("XYZI")).ToArray());
             File.WriteAllText(Path.Combine(data, "ExportImport", "notes.txt"), "not a model");
             using (var editor = new TestEditor(data))
             {
                 editor.Run("key Space", "click MainMenu", "click Import");
                 Assert.Equal(2, Lines(editor, "button text=\"notes.txt\"").Length + Lines(editor, "button text=\"other.vox\"").Length);
                 Assert.Contains("The file is not a .vox model.", editor.Run("click notes.txt", "screen"));
+                editor.Run("click Continue");
+                Assert.Equal(1, BlockCount());
+                Assert.Contains("The file is not a .vox model.", editor.Run("click MainMenu", "click Import", "click cut.vox", "screen"));
                 editor.Run("click Continue");
                 Assert.Equal(1, BlockCount());
 

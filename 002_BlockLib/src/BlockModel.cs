@@ -927,13 +927,15 @@ namespace BlockLib
             countOnly = true;
             DoCreateVertexColoredModel(scene, sun);
 
-            // Redirecting vertexColoredMeshBuilder means later incremental AddBlock calls write
-            // into this model until RenderMesh sets it back.
-            vertexColoredMeshBuilder = new VertexColoredQuadModel(vertexColoredNumQuads, null, false);
+            // vertexColoredMeshBuilder points at this model only while it is filled; it is set back
+            // afterwards, so later incremental AddBlock calls write into the live mesh again.
+            var model = new VertexColoredQuadModel(vertexColoredNumQuads, null, false);
+            vertexColoredMeshBuilder = model;
             countOnly = false;
             DoCreateVertexColoredModel(scene, sun);
+            vertexColoredMeshBuilder = MeshBuilder;
 
-            return vertexColoredMeshBuilder as VertexColoredQuadModel;
+            return model;
         }
 
         public int NumBlocks { get; set; }
@@ -960,10 +962,10 @@ namespace BlockLib
                         if (colIdx > 0)
                         {
                             bool addedQuad = false;
-                            // This is read from MeshBuilder even when writing into a
-                            // VertexColoredQuadModel. The value is only stored when the two
+                            // This is read from MeshBuilder, when there is one, even when writing
+                            // into a VertexColoredQuadModel. The value is only stored when the two
                             // builders are the same, so in that case it is ignored.
-                            int startQuad = MeshBuilder.NumQuads;
+                            int startQuad = MeshBuilder != null ? MeshBuilder.NumQuads : 0;
                             // Block values are palette index plus 1, with 0 meaning empty. So
                             // value 1 uses Palette[0].
                             var baseCol = Palette[colIdx - 1];
@@ -1687,6 +1689,9 @@ namespace BlockLib
         /// </summary>
         public void UpdateDirtyBlocks()
         {
+            // Nothing to apply: the mesh is left as it is, also before RenderMesh has made it.
+            if (dirtyBlocks.Count == 0) return;
+
             // assign first
             foreach (int hash in dirtyBlocks.Keys)
             {
@@ -1710,8 +1715,8 @@ namespace BlockLib
 
             dirtyBlocks.Clear();
 
-            // EndRenderMesh runs even when nothing was dirty. Because DrawMesh calls this every
-            // frame, the builder must tolerate a repeated End without a Begin.
+            // DrawMesh calls this every frame, but End runs only after blocks changed. The builder
+            // must still tolerate an End without a Begin.
             MeshBuilder.EndRenderMesh();
         }
 
@@ -1739,10 +1744,11 @@ namespace BlockLib
         /// </summary>
         public void UpdateBlock(int x, int y, int z, byte colorIndex)
         {
-            // This compares against the committed grid, not against a pending value in
-            // dirtyBlocks. So changing a block back to its committed value before the next update
-            // leaves the pending change in place.
-            if (Blocks[x][y][z] == colorIndex) return;
+            // This compares against a pending value in dirtyBlocks when there is one, else against
+            // the committed grid. So changing a block back before the next update queues that value.
+            byte pending;
+            byte current = dirtyBlocks.TryGetValue(GetHashCode((byte)x, (byte)y, (byte)z), out pending) ? pending : Blocks[x][y][z];
+            if (current == colorIndex) return;
             for (int i = x - 1; i <= x + 1; i++)
             {
                 for (int j = y - 1; j <= y + 1; j++)

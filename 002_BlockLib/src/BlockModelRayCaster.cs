@@ -53,6 +53,8 @@ namespace BlockLib
 		{
 			this.model = model;
 			this.palette = model.Palette;
+			// The model holds no emission, so every palette entry emits nothing.
+			this.emissiveness = new byte[palette.Length];
 			this.screenWidth = screenWidth;
 			this.screenHeight = screenHeight;
 			this.blocks = model.Blocks;

@@ -103,13 +103,14 @@ namespace BlockLib
             finished = false;
             HaveNewImage = false;
 
+            if (drawSync != null) drawSync.Dispose();
             drawSync = new ManualResetEvent(false);
 
             RenderScene.Model.GetUsedBounds(out modelMinX, out modelMinY, out modelMinZ,
                 out modelMaxX, out modelMaxY, out modelMaxZ);
             
             int size = RenderWidth * RenderHeight;
-            bool resized = true;
+            bool resized = false;
 
             // On the first call the buffers are sized exactly and ColorData keeps its default
             // zeroed values, so no clearing pass is needed.
@@ -134,6 +135,7 @@ namespace BlockLib
             if (ColorData.Length != size)
             {
                 Array.Resize(ref colorData, RenderWidth * RenderHeight);
+                resized = true;
             }
 
             for (int x = 0; x < RenderWidth; x++)
@@ -155,9 +157,6 @@ namespace BlockLib
             // Blocks the caller until the render thread has produced its first image, so ColorData
             // holds something drawable when StartRender returns.
             drawSync.WaitOne();
-            // Cleared after the first image so the caller only sees HaveNewImage for later
-            // updates.
-            HaveNewImage = false;
         }
 
         public void AbortRender()
@@ -247,7 +246,7 @@ namespace BlockLib
             // image.
             for (int i = 0; i < sampleOrder.Length; i++)
             {
-                int newLoc = PixGame.Random.Next(sampleOrder.Length - i);
+                int newLoc = i + PixGame.Random.Next(sampleOrder.Length - i);
                 int hold = sampleOrder[i];
                 sampleOrder[i] = sampleOrder[newLoc];
                 sampleOrder[newLoc] = hold;
@@ -352,7 +351,9 @@ namespace BlockLib
 
                         RenderTexture();
 
-                        HaveNewImage = true;
+                        // The first image reaches the caller through StartRender's wait, so the
+                        // caller only sees HaveNewImage for later updates.
+                        HaveNewImage = lastSampleDraw > 0;
                         lastSampleDraw = SamplesSoFar;
                         // Releases the StartRender wait. Because the event is manual reset, it
                         // stays signalled after that.
@@ -366,6 +367,12 @@ namespace BlockLib
                         SampleAction(SamplesSoFar);
                     }
                 }
+            }
+
+            if (numThreads > 1)
+            {
+                foreach (var waitHandle in waitHandles)
+                    waitHandle.Dispose();
             }
 
             finished = true;

@@ -47,8 +47,8 @@ namespace BlockLib
 		{
 			BlockScene obj = null;
 
-			// Any failure, including a null read, is swallowed and gives null. If DecodeData
-			// throws, the scene is returned with its model undecoded.
+			// Any failure, including a null read or a DecodeData that throws, is swallowed and gives
+			// null.
 			try
 			{
 				obj = PixGame.Instance.ReadSaveData(path, typeof(BlockScene)) as BlockScene;
@@ -56,6 +56,7 @@ namespace BlockLib
 			}
 			catch
 			{
+				obj = null;
 			}
 
 			return obj;

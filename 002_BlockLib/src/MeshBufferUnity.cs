@@ -103,16 +103,16 @@ namespace BlockLib
             this.hasTransparency = hasTransparency;
             if (image != null)
             {
-                // Resources.Load returns the shared material asset, so mainTexture and SetColor
-                // change that asset for every buffer using the same material.
-                material = Resources.Load("TextureMaterialTextured") as UnityEngine.Material;
+                // Resources.Load returns the shared material asset, so each buffer takes its own
+                // copy, and mainTexture and SetColor change only this buffer.
+                material = new UnityEngine.Material(Resources.Load("TextureMaterialTextured") as UnityEngine.Material);
                 material.mainTexture = image.Texture;
             }
             else
             {
-                material = Resources.Load(hasTransparency
+                material = new UnityEngine.Material(Resources.Load(hasTransparency
                     ? "TextureMaterialTransparent"
-                    : "TextureMaterialSolid") as UnityEngine.Material;
+                    : "TextureMaterialSolid") as UnityEngine.Material);
             }
         }
 
@@ -132,6 +132,7 @@ namespace BlockLib
         public void Free()
         {
             UnityEngine.Object.Destroy(mesh);
+            UnityEngine.Object.Destroy(material);
         }
 
         /// <summary>
@@ -329,14 +330,14 @@ namespace BlockLib
             this.hasTransparency = hasTransparency;
             if (image != null)
             {
-                material = Resources.Load("TextureMaterialTextured") as UnityEngine.Material;
+                material = new UnityEngine.Material(Resources.Load("TextureMaterialTextured") as UnityEngine.Material);
                 material.mainTexture = image.Texture;
             }
             else
             {
-                material = Resources.Load(hasTransparency
+                material = new UnityEngine.Material(Resources.Load(hasTransparency
                     ? "TextureMaterialTransparent"
-                    : "TextureMaterialSolid") as UnityEngine.Material;
+                    : "TextureMaterialSolid") as UnityEngine.Material);
             }
         }
 
@@ -355,6 +356,7 @@ namespace BlockLib
         public void Free()
         {
             UnityEngine.Object.Destroy(mesh);
+            UnityEngine.Object.Destroy(material);
         }
 
         /// <summary>

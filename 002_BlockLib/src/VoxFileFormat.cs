@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 using Microsoft.Xna.Framework;
@@ -210,7 +211,7 @@ namespace BlockLib
                     scene.SetModel(new BlockModel(sizeX, sizeZ, sizeY), !inCamera);
                     scene.Model.Palette = rgbaPalette;
                     // If no XYZI chunk was read, data is null here. The exception this throws is
-                    // caught below, and the scene is returned as built so far.
+                    // caught below, and null is returned as for any file that fails to read.
                     for (int i = 0; i < data.Length; i++)
                     {
                         // Voxels outside the declared size are dropped instead of indexing past
@@ -226,7 +227,7 @@ namespace BlockLib
             }
             catch
             {
-
+                return null;
             }
 
             return scene;
@@ -319,18 +320,19 @@ namespace BlockLib
                                 cubes++;
                 
                 // Content sizes of each chunk: SIZE has three ints, XYZI a count plus 4 bytes per
-                // voxel, PLSZ one int, and RGBA 256 entries of 4 bytes.
+                // voxel, PLSZ one int, and RGBA 4 bytes per palette entry.
                 var sizeBit = 3 * 4;
                 var xyziBit = 4 + cubes * 4;
                 var plszBit = 4;
-                var rgbaBit = 4 * 256;
+                var rgbaBit = 4 * model.Palette.Length;
                 var camrBit = 24;
                 var ilumBit = 24;
                 var rndrBit = 12;
                 // Adds up every child chunk: its 12-byte header (id, content size, child size)
-                // plus its content. Camera, light and render chunks are always counted, even when
-                // saveSceneInfo is false and they are not written.
-                var mainSize = 12 + sizeBit + 4 + 4 + 4 + xyziBit + 4 + 4 + 4 + plszBit + 4 + 4 + 4 + rgbaBit + 4 + 4 + 4 + camrBit + 4 + 4 + 4 + ilumBit + 4 + 4 + 4 + rndrBit;
+                // plus its content. Camera, light and render chunks are counted only when
+                // saveSceneInfo writes them.
+                var mainSize = 12 + sizeBit + 4 + 4 + 4 + xyziBit + 4 + 4 + 4 + plszBit + 4 + 4 + 4 + rgbaBit +
+                    (saveSceneInfo ? 4 + 4 + 4 + camrBit + 4 + 4 + 4 + ilumBit + 4 + 4 + 4 + rndrBit : 0);
 
                 stream2.Write(mainSize);
                 stream2.Write(new char[] { 'S', 'I', 'Z', 'E' });
@@ -370,9 +372,7 @@ namespace BlockLib
                 stream2.Write(model.Palette.Length);
 
                 stream2.Write(new char[] { 'R', 'G', 'B', 'A' });
-                // The RGBA header always states 256 entries (1024 bytes), but the loop below
-                // writes model.Palette.Length entries. The two agree only when the palette holds
-                // exactly 256 colours.
+                // The RGBA header states the model.Palette.Length entries the loop below writes.
                 stream2.Write(rgbaBit);
                 stream2.Write(0);
 
@@ -594,7 +594,7 @@ namespace BlockLib
                         var textureY = quad % samples * sampleSize;
                         // The UV is the cell corner divided by the texture size, giving a value in
                         // 0..1.
-                        writer.WriteLine("{0} {1} {2} {3} {4}", (int)v.Position.X, (int)v.Position.Z, (int)v.Position.Y, (float)textureX/(float)textureSize, (float)textureY/(float)textureSize);
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4}", (int)v.Position.X, (int)v.Position.Z, (int)v.Position.Y, (float)textureX/(float)textureSize, (float)textureY/(float)textureSize));
                         vertex++;
                     }
                 }
@@ -648,10 +648,10 @@ namespace BlockLib
                     // V is flipped (textureSize minus y) because OBJ texture coordinates start at
                     // the bottom. The four vt lines run bottom-left, top-left, top-right,
                     // bottom-right of the cell.
-                    writer.WriteLine("vt {0} {1}", (textureX)/ textureSize, (textureSize - (textureY + textureOffset)) / textureSize);
-                    writer.WriteLine("vt {0} {1}", (textureX) / textureSize, (textureSize - (textureY)) / textureSize);
-                    writer.WriteLine("vt {0} {1}", (textureX + textureOffset) / textureSize, (textureSize - (textureY)) / textureSize);
-                    writer.WriteLine("vt {0} {1}", (textureX + textureOffset) / textureSize, (textureSize - (textureY + textureOffset)) / textureSize);
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "vt {0} {1}", (textureX)/ textureSize, (textureSize - (textureY + textureOffset)) / textureSize));
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "vt {0} {1}", (textureX) / textureSize, (textureSize - (textureY)) / textureSize));
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "vt {0} {1}", (textureX + textureOffset) / textureSize, (textureSize - (textureY)) / textureSize));
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "vt {0} {1}", (textureX + textureOffset) / textureSize, (textureSize - (textureY + textureOffset)) / textureSize));
                 }
 
                 writer.WriteLine("usemtl material0");
@@ -758,7 +758,7 @@ namespace BlockLib
                         // Colours are written as floats from 0 to 1 in the order R, G, B, A, with
                         // no sRGB-to-linear conversion, unlike the PLY export.
                         var c = v.Color.ToVector4();
-                        writer.Write("{0},{1},{2},{3}", c.X, c.Y, c.Z, c.W);
+                        writer.Write(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", c.X, c.Y, c.Z, c.W));
                     }
                 }
 
@@ -877,7 +877,7 @@ namespace BlockLib
                         // corner, using the same layout as ExportTexturedPLYFile.
                         var textureX = quad / samples * sampleSize;
                         var textureY = quad % samples * sampleSize;
-                        writer.Write("{0},{1}", (float)textureX / (float)textureSize, (float)textureY / (float)textureSize);
+                        writer.Write(string.Format(CultureInfo.InvariantCulture, "{0},{1}", (float)textureX / (float)textureSize, (float)textureY / (float)textureSize));
                     }
                 }
 
