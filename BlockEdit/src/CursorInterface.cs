@@ -25,23 +25,23 @@ namespace BlockEdit
             
             // DoRepeat makes a held button fire again and again, so the cursor keeps stepping
             // while pressed.
-            ToolTouchButton upButton = new ToolTouchButton("Out", "ArrowOut")
+            ToolTouchButton outButton = new ToolTouchButton("Out", "ArrowOut")
+            {
+                DoRepeat = true,
+            };
+            row.Children.Add(outButton);
+            
+            ToolTouchButton upButton = new ToolTouchButton("Up", "ArrowUp")
             {
                 DoRepeat = true,
             };
             row.Children.Add(upButton);
             
-            ToolTouchButton upButton2 = new ToolTouchButton("Up", "ArrowUp")
+            ToolTouchButton inButton = new ToolTouchButton("In", "ArrowIn")
             {
                 DoRepeat = true,
             };
-            row.Children.Add(upButton2);
-            
-            ToolTouchButton upButton3 = new ToolTouchButton("In", "ArrowIn")
-            {
-                DoRepeat = true,
-            };
-            row.Children.Add(upButton3);
+            row.Children.Add(inButton);
 
 
             HorizontalStack row2 = new HorizontalStack()
@@ -56,11 +56,11 @@ namespace BlockEdit
             };
             row2.Children.Add(leftButton);
 
-            ToolTouchButton upButton4 = new ToolTouchButton("Down", "ArrowDown")
+            ToolTouchButton downButton = new ToolTouchButton("Down", "ArrowDown")
             {
                 DoRepeat = true,
             };
-            row2.Children.Add(upButton4);
+            row2.Children.Add(downButton);
 
             // Greedy lets Right take the remaining row width so Left and Right sit at the two
             // ends.

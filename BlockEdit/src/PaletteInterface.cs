@@ -141,9 +141,9 @@ namespace BlockEdit
 				UpdateColorImage();
 			}
 
-			int index2 = index % (Columns * MaxRows);
-			int col = index2 % Columns;
-			int row = index2 / Columns;
+			int indexInPage = index % (Columns * MaxRows);
+			int col = indexInPage % Columns;
+			int row = indexInPage / Columns;
 
 			// The highlight is placed by padding its wrapper from the top-left of the grid.
 			highlightWrapper.HorizontalPadding = col * boxSize;

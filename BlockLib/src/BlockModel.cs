@@ -560,45 +560,45 @@ namespace BlockLib
             using (var ms = new MemoryStream())
             {
                 byte lastB = 0;
-                byte num = 0;
+                byte count = 0;
                 for (int x = 0; x < XSize; x++)
                     for (int y = 0; y < YSize; y++)
                         for (int z = 0; z < ZSize; z++)
                         {
-                            if (num == 0)
+                            if (count == 0)
                             {
                                 lastB = Blocks[x][y][z];
-                                num = 1;
+                                count = 1;
                             }
                             else
                             {
                                 if (Blocks[x][y][z] == lastB)
                                 {
-                                    num++;
-                                    if (num == 255)
+                                    count++;
+                                    if (count == 255)
                                     {
                                         // write
-                                        ms.WriteByte(num);
+                                        ms.WriteByte(count);
                                         ms.WriteByte(lastB);
                                         // Resetting to 0 makes the next cell start a fresh run,
                                         // even if it has the same value.
-                                        num = 0;
+                                        count = 0;
                                     }
                                 }
                                 else
                                 {
                                     // write
-                                    ms.WriteByte(num);
+                                    ms.WriteByte(count);
                                     ms.WriteByte(lastB);
                                     lastB = Blocks[x][y][z];
-                                    num = 1;
+                                    count = 1;
                                 }
                             }
 
                         }
-                if (num > 0)
+                if (count > 0)
                 {
-                    ms.WriteByte(num);
+                    ms.WriteByte(count);
                     ms.WriteByte(lastB);
                 }
                 BlockDataRLE = Convert.ToBase64String(ms.ToArray());
@@ -624,10 +624,10 @@ namespace BlockLib
             int size = YSize * ZSize;
             for (int r = 0; r < bytes.Length; r += 2)
             {
-                var num = bytes[r];
+                var count = bytes[r];
                 var blk = bytes[r + 1];
 
-                for (byte n = 0; n < num; n++)
+                for (byte n = 0; n < count; n++)
                 {
                     var x = readI / size;
                     var y = (readI % size) / ZSize;

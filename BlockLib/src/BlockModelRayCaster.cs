@@ -127,8 +127,8 @@ namespace BlockLib
 
 		static bool WithinEpsilon(float a, float b)
 		{
-			float num = a - b;
-			return ((-1.401298E-45f <= num) && (num <= float.Epsilon));
+			float difference = a - b;
+			return ((-1.401298E-45f <= difference) && (difference <= float.Epsilon));
 		}
 
 		public bool CastRay(Vector2 screenPosition)

@@ -273,10 +273,10 @@ namespace BlockLib
                     Vector3 camOrigin = RenderScene.CameraPosition;
                     // Focus distance is measured to the nearest corner of the cursor block, so the
                     // depth-of-field focal plane sits on the cursor.
-                    float p_union = Vector3.Distance(camOrigin, GetClosestCursorCorner());
+                    float focusDistance = Vector3.Distance(camOrigin, GetClosestCursorCorner());
 
-                    camera.TargetPosition = camOrigin + RenderScene.CameraForward * p_union;
-                    camera.Distance = p_union;
+                    camera.TargetPosition = camOrigin + RenderScene.CameraForward * focusDistance;
+                    camera.Distance = focusDistance;
 
                     aoSample = x + y * renderSettings.RenderAA;
                     // doCast is keyed on aoStep, not shadowStep; both hold the same value, so
@@ -384,33 +384,33 @@ namespace BlockLib
         /// </summary>
         private Vector3 GetClosestCursorCorner()
         {
-            float best_x = RenderScene.CursorX;
-            float best_y = RenderScene.CursorY;
-            float best_z = RenderScene.CursorZ;
+            float cursorX = RenderScene.CursorX;
+            float cursorY = RenderScene.CursorY;
+            float cursorZ = RenderScene.CursorZ;
 
-            float new_x = 0; float new_y = 0; float new_z = 0;
+            float cornerX = 0; float cornerY = 0; float cornerZ = 0;
 
             Vector3 camOrigin = RenderScene.CameraPosition;
 
-            if (Vector3.Distance(camOrigin, new Vector3(best_x, best_y, best_z)) <
-                Vector3.Distance(camOrigin, new Vector3(best_x + 1, best_y, best_z)))
-                new_x = best_x;
+            if (Vector3.Distance(camOrigin, new Vector3(cursorX, cursorY, cursorZ)) <
+                Vector3.Distance(camOrigin, new Vector3(cursorX + 1, cursorY, cursorZ)))
+                cornerX = cursorX;
             else
-                new_x = best_x + 1;
+                cornerX = cursorX + 1;
 
-            if (Vector3.Distance(camOrigin, new Vector3(best_x, best_y, best_z)) <
-                Vector3.Distance(camOrigin, new Vector3(best_x, best_y + 1, best_z)))
-                new_y = best_y;
+            if (Vector3.Distance(camOrigin, new Vector3(cursorX, cursorY, cursorZ)) <
+                Vector3.Distance(camOrigin, new Vector3(cursorX, cursorY + 1, cursorZ)))
+                cornerY = cursorY;
             else
-                new_y = best_y + 1;
+                cornerY = cursorY + 1;
 
-            if (Vector3.Distance(camOrigin, new Vector3(best_x, best_y, best_z)) <
-                Vector3.Distance(camOrigin, new Vector3(best_x, best_y, best_z + 1)))
-                new_z = best_z;
+            if (Vector3.Distance(camOrigin, new Vector3(cursorX, cursorY, cursorZ)) <
+                Vector3.Distance(camOrigin, new Vector3(cursorX, cursorY, cursorZ + 1)))
+                cornerZ = cursorZ;
             else
-                new_z = best_z + 1;
+                cornerZ = cursorZ + 1;
 
-            return new Vector3(new_x, new_y, new_z);
+            return new Vector3(cornerX, cornerY, cornerZ);
         }
 
         private void DoRenderThread(int threadOffset, int numThreads)

@@ -127,28 +127,28 @@ namespace BlockLib {
 
       // This is a little confusing, it's easier to think of it separately for vertices versus indices.
       // Vertices: this is the face-specific vertex index in the buffer.  It ranges from 0 to MaxVerticesPerBuffer.
-      var indexBufferModulo = (NumQuads*4 % MaxVerticesPerBuffer);
+      var vIndex = (NumQuads*4 % MaxVerticesPerBuffer);
       // Indices: the total number of quads gives us the total index start of this quad, and we
       //  subtract off quads that were in other buffers for a per-buffer starting index.
-      var vbaseIndex = indexBufferModulo/4 * 6;
+      var iIndex = vIndex/4 * 6;
       // Incremented only after the offsets are computed from the old count, so this quad uses slot
       // NumQuads-1.
       NumQuads++;
       
       // Indices are buffer-local ushort values, so MaxVerticesPerBuffer must not exceed 65536. The
       // two triangles are (bl, tl, tr) and (bl, tr, br).
-      vertexBuffer.SetIndex(vbaseIndex++, (ushort)(indexBufferModulo));
-      vertexBuffer.SetIndex(vbaseIndex++, (ushort)(indexBufferModulo + 1));
-      vertexBuffer.SetIndex(vbaseIndex++, (ushort)(indexBufferModulo + 2));
-      vertexBuffer.SetIndex(vbaseIndex++, (ushort)(indexBufferModulo));
-      vertexBuffer.SetIndex(vbaseIndex++, (ushort)(indexBufferModulo + 2));
-      vertexBuffer.SetIndex(vbaseIndex++, (ushort)(indexBufferModulo + 3));
+      vertexBuffer.SetIndex(iIndex++, (ushort)(vIndex));
+      vertexBuffer.SetIndex(iIndex++, (ushort)(vIndex + 1));
+      vertexBuffer.SetIndex(iIndex++, (ushort)(vIndex + 2));
+      vertexBuffer.SetIndex(iIndex++, (ushort)(vIndex));
+      vertexBuffer.SetIndex(iIndex++, (ushort)(vIndex + 2));
+      vertexBuffer.SetIndex(iIndex++, (ushort)(vIndex + 3));
       // The vertex order must match the index pattern above: bottom-left, top-left, top-right,
       // bottom-right.
-      vertexBuffer.SetVertex(indexBufferModulo++, bottomLeft);
-      vertexBuffer.SetVertex(indexBufferModulo++, topLeft);
-      vertexBuffer.SetVertex(indexBufferModulo++, topRight);
-      vertexBuffer.SetVertex(indexBufferModulo++, bottomRight);
+      vertexBuffer.SetVertex(vIndex++, bottomLeft);
+      vertexBuffer.SetVertex(vIndex++, topLeft);
+      vertexBuffer.SetVertex(vIndex++, topRight);
+      vertexBuffer.SetVertex(vIndex++, bottomRight);
       vertexBuffer.VerticesDirty = true;
       vertexBuffer.IndicesDirty = true;
 
@@ -161,8 +161,8 @@ namespace BlockLib {
       // Uses the same quad-to-buffer mapping as AddQuad. The quad must already have been added, or
       // the buffer index may be past the list.
       var vertexBuffer = VertexBuffers[quadIndex*4/MaxVerticesPerBuffer];
-      var indexBufferModulo = (quadIndex*4 % MaxVerticesPerBuffer);
-      var index = indexBufferModulo/4 * 6;
+      var vIndex = (quadIndex*4 % MaxVerticesPerBuffer);
+      var index = vIndex/4 * 6;
       // All six indices point at vertex 0, so both triangles have zero area and draw nothing. The
       // vertices and slot stay in place, so the order of the other quads is unchanged.
       vertexBuffer.SetIndex(index+0, 0);

@@ -299,16 +299,16 @@ namespace BlockLib
         {
             var model = scene.Model;
 
-            using (var stream2 = new BinaryWriter(stream))
+            using (var writer = new BinaryWriter(stream))
             {
-                stream2.Write(new char[] { 'V', 'O', 'X', ' ' });
+                writer.Write(new char[] { 'V', 'O', 'X', ' ' });
                 // Fixed file version written after the "VOX " id.
-                stream2.Write(150);
+                writer.Write(150);
 
-                stream2.Write(new char[] { 'M', 'A', 'I', 'N' });
+                writer.Write(new char[] { 'M', 'A', 'I', 'N' });
                 // MAIN has no content of its own; the value written after this, mainSize, is its
                 // child-chunk size.
-                stream2.Write(0);
+                writer.Write(0);
 
                 // Counts the filled blocks first, because the XYZI byte size has to be written
                 // before the voxels themselves.
@@ -334,21 +334,21 @@ namespace BlockLib
                 var mainSize = 12 + sizeBit + 4 + 4 + 4 + xyziBit + 4 + 4 + 4 + plszBit + 4 + 4 + 4 + rgbaBit +
                     (saveSceneInfo ? 4 + 4 + 4 + camrBit + 4 + 4 + 4 + ilumBit + 4 + 4 + 4 + rndrBit : 0);
 
-                stream2.Write(mainSize);
-                stream2.Write(new char[] { 'S', 'I', 'Z', 'E' });
-                stream2.Write(sizeBit);
-                stream2.Write(0);
+                writer.Write(mainSize);
+                writer.Write(new char[] { 'S', 'I', 'Z', 'E' });
+                writer.Write(sizeBit);
+                writer.Write(0);
 
                 // Axes go out in file order X, Z, Y, the reverse of the swap made when reading.
-                stream2.Write(model.XSize);
-                stream2.Write(model.ZSize);
-                stream2.Write(model.YSize);
+                writer.Write(model.XSize);
+                writer.Write(model.ZSize);
+                writer.Write(model.YSize);
 
-                stream2.Write(new char[] { 'X', 'Y', 'Z', 'I' });
-                stream2.Write(xyziBit);
-                stream2.Write(0);
+                writer.Write(new char[] { 'X', 'Y', 'Z', 'I' });
+                writer.Write(xyziBit);
+                writer.Write(0);
 
-                stream2.Write(cubes);
+                writer.Write(cubes);
                 for (int x = 0; x < model.XSize; x++)
                     for (int y = 0; y < model.YSize; y++)
                         for (int z = 0; z < model.ZSize; z++)
@@ -357,71 +357,71 @@ namespace BlockLib
                                 // Coordinates are written as single bytes, so each axis must stay
                                 // at or below 256 for them to round-trip. Block values are written
                                 // as the colour index, so the block type must be one byte wide.
-                                stream2.Write((byte)x);
-                                stream2.Write((byte)z);
-                                stream2.Write((byte)y);
-                                stream2.Write(model.Blocks[x][y][z]);
+                                writer.Write((byte)x);
+                                writer.Write((byte)z);
+                                writer.Write((byte)y);
+                                writer.Write(model.Blocks[x][y][z]);
                             }
 
-                stream2.Write(new char[] { 'P', 'L', 'S', 'Z' });
-                stream2.Write(plszBit);
-                stream2.Write(0);
+                writer.Write(new char[] { 'P', 'L', 'S', 'Z' });
+                writer.Write(plszBit);
+                writer.Write(0);
 
                 // The palette length is written to PLSZ so the reader knows how many RGBA entries
                 // to expect.
-                stream2.Write(model.Palette.Length);
+                writer.Write(model.Palette.Length);
 
-                stream2.Write(new char[] { 'R', 'G', 'B', 'A' });
+                writer.Write(new char[] { 'R', 'G', 'B', 'A' });
                 // The RGBA header states the model.Palette.Length entries the loop below writes.
-                stream2.Write(rgbaBit);
-                stream2.Write(0);
+                writer.Write(rgbaBit);
+                writer.Write(0);
 
                 for (int i = 0; i < model.Palette.Length; i++)
                 {
-                    stream2.Write(model.Palette[i].R);
-                    stream2.Write(model.Palette[i].G);
-                    stream2.Write(model.Palette[i].B);
-                    stream2.Write(model.Palette[i].A);
+                    writer.Write(model.Palette[i].R);
+                    writer.Write(model.Palette[i].G);
+                    writer.Write(model.Palette[i].B);
+                    writer.Write(model.Palette[i].A);
                 }
 
                 // Camera, light and render chunks are written only on request; the reader then
                 // keeps its defaults for anything missing.
                 if (saveSceneInfo)
                 {
-                    stream2.Write(new char[] { 'C', 'A', 'M', 'R' });
-                    stream2.Write(camrBit);
-                    stream2.Write(0);
+                    writer.Write(new char[] { 'C', 'A', 'M', 'R' });
+                    writer.Write(camrBit);
+                    writer.Write(0);
 
-                    stream2.Write(scene.CameraTargetPosition.X);
-                    stream2.Write(scene.CameraTargetPosition.Y);
-                    stream2.Write(scene.CameraTargetPosition.Z);
-                    stream2.Write(scene.CameraLeftRightRotation);
-                    stream2.Write(scene.CameraUpDownRotation);
-                    stream2.Write(scene.CameraDistance);
+                    writer.Write(scene.CameraTargetPosition.X);
+                    writer.Write(scene.CameraTargetPosition.Y);
+                    writer.Write(scene.CameraTargetPosition.Z);
+                    writer.Write(scene.CameraLeftRightRotation);
+                    writer.Write(scene.CameraUpDownRotation);
+                    writer.Write(scene.CameraDistance);
 
-                    stream2.Write(new char[] { 'I', 'L', 'U', 'M' });
-                    stream2.Write(ilumBit);
-                    stream2.Write(0);
+                    writer.Write(new char[] { 'I', 'L', 'U', 'M' });
+                    writer.Write(ilumBit);
+                    writer.Write(0);
 
                     // Written in the same order the reader passes them back to Sun.SetRotation:
                     // left-right angle, then up-down angle.
-                    stream2.Write(scene.Sun.LeftRightAngle);
-                    stream2.Write(scene.Sun.UpDownAngle);
-                    stream2.Write(scene.Sun.DirectStrength);
-                    stream2.Write(scene.Sun.AmbientStrength);
-                    stream2.Write(scene.Sun.AmbientBase);
-                    stream2.Write(scene.BackgroundColor.R);
-                    stream2.Write(scene.BackgroundColor.G);
-                    stream2.Write(scene.BackgroundColor.B);
-                    stream2.Write(scene.BackgroundColor.A);
+                    writer.Write(scene.Sun.LeftRightAngle);
+                    writer.Write(scene.Sun.UpDownAngle);
+                    writer.Write(scene.Sun.DirectStrength);
+                    writer.Write(scene.Sun.AmbientStrength);
+                    writer.Write(scene.Sun.AmbientBase);
+                    writer.Write(scene.BackgroundColor.R);
+                    writer.Write(scene.BackgroundColor.G);
+                    writer.Write(scene.BackgroundColor.B);
+                    writer.Write(scene.BackgroundColor.A);
 
-                    stream2.Write(new char[] { 'R', 'N', 'D', 'R' });
-                    stream2.Write(rndrBit);
-                    stream2.Write(0);
+                    writer.Write(new char[] { 'R', 'N', 'D', 'R' });
+                    writer.Write(rndrBit);
+                    writer.Write(0);
 
-                    stream2.Write(scene.RenderSettings.RenderAA);
-                    stream2.Write(scene.Sun.Size);
-                    stream2.Write(scene.RenderSettings.RenderApertureSize);
+                    writer.Write(scene.RenderSettings.RenderAA);
+                    writer.Write(scene.Sun.Size);
+                    writer.Write(scene.RenderSettings.RenderApertureSize);
                 }
             }
         }
@@ -432,13 +432,13 @@ namespace BlockLib
         /// </summary>
         public static void ExportMagicaFile(BlockModel model, Stream stream)
         {
-            using (var stream2 = new BinaryWriter(stream))
+            using (var writer = new BinaryWriter(stream))
             {
-                stream2.Write(new char[] { 'V', 'O', 'X', ' ' });
-                stream2.Write(150);
+                writer.Write(new char[] { 'V', 'O', 'X', ' ' });
+                writer.Write(150);
 
-                stream2.Write(new char[] { 'M', 'A', 'I', 'N' });
-                stream2.Write(0);
+                writer.Write(new char[] { 'M', 'A', 'I', 'N' });
+                writer.Write(0);
 
                 var cubes = 0;
                 for (int x = 0; x < model.XSize; x++)
@@ -454,35 +454,35 @@ namespace BlockLib
                 // For example, 10 voxels give 12+12 + 12+44 + 12+1024 = 1116.
                 var mainSize = 12 + sizeBit + 4 + 4 + 4 + xyziBit + 4 + 4 + 4 + rgbaBit;
 
-                stream2.Write(mainSize);
-                stream2.Write(new char[] { 'S', 'I', 'Z', 'E' });
-                stream2.Write(sizeBit);
-                stream2.Write(0);
+                writer.Write(mainSize);
+                writer.Write(new char[] { 'S', 'I', 'Z', 'E' });
+                writer.Write(sizeBit);
+                writer.Write(0);
 
                 // Axes go out in file order X, Z, Y, the same as in SaveFile.
-                stream2.Write(model.XSize);
-                stream2.Write(model.ZSize);
-                stream2.Write(model.YSize);
+                writer.Write(model.XSize);
+                writer.Write(model.ZSize);
+                writer.Write(model.YSize);
 
-                stream2.Write(new char[] { 'X', 'Y', 'Z', 'I' });
-                stream2.Write(xyziBit);
-                stream2.Write(0);
+                writer.Write(new char[] { 'X', 'Y', 'Z', 'I' });
+                writer.Write(xyziBit);
+                writer.Write(0);
 
-                stream2.Write(cubes);
+                writer.Write(cubes);
                 for (int x = 0; x < model.XSize; x++)
                     for (int y = 0; y < model.YSize; y++)
                         for (int z = 0; z < model.ZSize; z++)
                             if (model.Blocks[x][y][z] > 0)
                             {
-                                stream2.Write((byte)x);
-                                stream2.Write((byte)z);
-                                stream2.Write((byte)y);
-                                stream2.Write(model.Blocks[x][y][z]);
+                                writer.Write((byte)x);
+                                writer.Write((byte)z);
+                                writer.Write((byte)y);
+                                writer.Write(model.Blocks[x][y][z]);
                             }
 
-                stream2.Write(new char[] { 'R', 'G', 'B', 'A' });
-                stream2.Write(rgbaBit);
-                stream2.Write(0);
+                writer.Write(new char[] { 'R', 'G', 'B', 'A' });
+                writer.Write(rgbaBit);
+                writer.Write(0);
 
                 // Always writes exactly 256 entries so the data matches the declared 1024 bytes. A
                 // shorter palette is padded with opaque black, and entries past 256 are dropped.
@@ -490,17 +490,17 @@ namespace BlockLib
                 {
                     if (i < model.Palette.Length)
                     {
-                        stream2.Write(model.Palette[i].R);
-                        stream2.Write(model.Palette[i].G);
-                        stream2.Write(model.Palette[i].B);
-                        stream2.Write(model.Palette[i].A);
+                        writer.Write(model.Palette[i].R);
+                        writer.Write(model.Palette[i].G);
+                        writer.Write(model.Palette[i].B);
+                        writer.Write(model.Palette[i].A);
                     }
                     else
                     {
-                        stream2.Write((byte)0);
-                        stream2.Write((byte)0);
-                        stream2.Write((byte)0);
-                        stream2.Write((byte)255);
+                        writer.Write((byte)0);
+                        writer.Write((byte)0);
+                        writer.Write((byte)0);
+                        writer.Write((byte)255);
                     }
                 }
             }
@@ -946,12 +946,12 @@ namespace BlockLib
             /// Reads exactly 4 bytes, which is why 4 bytes per voxel is used when checking the XYZI
             /// count.
             /// </summary>
-            public MagicaVoxelData(BinaryReader stream)
+            public MagicaVoxelData(BinaryReader reader)
             {
-                X = stream.ReadByte();
-                Y = stream.ReadByte();
-                Z = stream.ReadByte();
-                Color = stream.ReadByte();
+                X = reader.ReadByte();
+                Y = reader.ReadByte();
+                Z = reader.ReadByte();
+                Color = reader.ReadByte();
             }
         }
     }
