@@ -239,7 +239,7 @@ namespace BlockEdit {
                 // Render sets directAmount to 0, so this sun term adds nothing there.
                 if (directAmount > 0) {
                     var dir = Vector3.Normalize(sampleData[i].SunLocation - position);
-                    float dot = (float)Math.Max(Vector3.Dot(dir, normal), 0);
+                    float dot = Math.Max(Vector3.Dot(dir, normal), 0);
                     if (dot > 0) {
                         var r = rayCaster.CastRay(new Ray(position, dir), float.MaxValue);
                         if (r) {

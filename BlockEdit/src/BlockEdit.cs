@@ -66,7 +66,7 @@ namespace BlockEdit
 
             // The font is measured once to derive button paddings: a character spacing of 6 gives
             // 3 horizontal and 2 vertical padding.
-            int mainFontSize = AddScaledFont("MainFont", "04b25", 1f);
+            AddScaledFont("MainFont", "04b25", 1f);
             DefaultFont = GetFont("MainFont");
             AddFont("UnscaledFont", GetImage("04b25"));
 

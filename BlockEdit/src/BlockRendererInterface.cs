@@ -350,7 +350,7 @@ namespace BlockEdit
 				
 				// The first back press during a render requests an abort; a press while already
 				// aborting, or after the render, leaves the screen.
-				if(inRender && !(renderer.Aborting))
+				if(inRender && !renderer.Aborting)
 				{
 					renderer.AbortRender();
 					ShowPopup("Aborting Render");

@@ -304,10 +304,10 @@ namespace BlockEdit
 				touch.TouchState == EPixTouchState.InProgress)
 			{
 				float x = PixUtil.Clamp(
-					(touch.Position.X - ContentLayout.Offset.X) / (float)ContentLayout.Width,
+					(touch.Position.X - ContentLayout.Offset.X) / ContentLayout.Width,
 					0f, 1f);
 				float y = PixUtil.Clamp(
-					(touch.Position.Y - ContentLayout.Offset.Y) / (float)ContentLayout.Height,
+					(touch.Position.Y - ContentLayout.Offset.Y) / ContentLayout.Height,
 					0f, 1f);
 
 				colorPicker.SetBrightness(x);
@@ -357,7 +357,7 @@ namespace BlockEdit
 				touch.TouchState == EPixTouchState.InProgress)
 			{
 				float y = PixUtil.Clamp(
-					(touch.Position.Y - ContentLayout.Offset.Y) / (float)ContentLayout.Height,
+					(touch.Position.Y - ContentLayout.Offset.Y) / ContentLayout.Height,
 					0f, 1f);
 				// Scales by 359, the range the strip and its cursor use, so the top gives hue 359.
 				colorPicker.SetHue((1 - y) * 359);

@@ -320,7 +320,7 @@ namespace BlockEdit {
         /// </summary>
         private void LowerResolutionHeight(int height) {
             if (height < PixGame.Instance.GameHost.ScreenHeight) {
-                float ratio = (float)height / (float)PixGame.Instance.GameHost.ScreenHeight;
+                float ratio = (float)height / PixGame.Instance.GameHost.ScreenHeight;
                 SetResolution((int)Math.Floor(PixGame.Instance.GameHost.ScreenWidth * ratio), height);
             }
             else {

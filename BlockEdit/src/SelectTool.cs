@@ -268,7 +268,7 @@ namespace BlockEdit {
       // While a drag selection is active, a gesture from any other touch cancels both the drag and
       // the selection.
       if (BlockEditor.Instance.InSelection && inDragSelection) {
-        if (!(gesture.TouchID == dragTouchID)) {
+        if (gesture.TouchID != dragTouchID) {
           inDragSelection = false;
           BlockEditor.Instance.InSelection = false;
           return true;         

@@ -1663,10 +1663,10 @@ namespace BlockLib
         {
             float left = 1 + (quad % numPerRow) * tileSize;
             float top = 1 + (quad / numPerRow) * tileSize;
-            uvs[0] = new Vector2(left / (float)textureSize, (textureSize - (top + uvSize)) / (float)textureSize);
-            uvs[1] = new Vector2(left / (float)textureSize, (textureSize - (top)) / (float)textureSize);
-            uvs[2] = new Vector2((left + uvSize) / (float)textureSize, (textureSize - (top)) / (float)textureSize);
-            uvs[3] = new Vector2((left + uvSize) / (float)textureSize, (textureSize - (top + uvSize)) / (float)textureSize);
+            uvs[0] = new Vector2(left / textureSize, (textureSize - (top + uvSize)) / textureSize);
+            uvs[1] = new Vector2(left / textureSize, (textureSize - (top)) / textureSize);
+            uvs[2] = new Vector2((left + uvSize) / textureSize, (textureSize - (top)) / textureSize);
+            uvs[3] = new Vector2((left + uvSize) / textureSize, (textureSize - (top + uvSize)) / textureSize);
         }
 
         /// <summary>

@@ -110,8 +110,8 @@ namespace BlockLib
 		{
 			// Maps pixels to normalized device coordinates; e.g. x=0 gives -1, x=screenWidth gives
 			// 1, and Y is flipped because screen rows grow downward.
-			source.X = (source.X / (float)screenWidth) * 2f - 1f;
-			source.Y = -((source.Y / (float)screenHeight) * 2f - 1f);
+			source.X = (source.X / screenWidth) * 2f - 1f;
+			source.Y = -((source.Y / screenHeight) * 2f - 1f);
 			Vector3 vector;
 			Vector3.Transform(ref source, ref invertViewProj, out vector);
 			// Homogeneous w of the transformed point; dividing by it undoes the perspective
@@ -120,7 +120,7 @@ namespace BlockLib
 
 			if (!WithinEpsilon(w, 1f))
 			{
-				vector = (Vector3)(vector / w);
+				vector = vector / w;
 			}
 			return vector;
 		}
@@ -128,7 +128,7 @@ namespace BlockLib
 		static bool WithinEpsilon(float a, float b)
 		{
 			float difference = a - b;
-			return ((-1.401298E-45f <= difference) && (difference <= float.Epsilon));
+			return ((-float.Epsilon <= difference) && (difference <= float.Epsilon));
 		}
 
 		public bool CastRay(Vector2 screenPosition)
@@ -213,9 +213,9 @@ namespace BlockLib
 
 			// The first boundary crossed is the cell's upper face when moving forward, its lower
 			// face otherwise.
-			Vector3 boundary = new Vector3((float)(x + ((stepX > 0) ? 1 : 0)),
-										(float)(y + ((stepY > 0) ? 1 : 0)),
-										(float)(z + ((stepZ > 0) ? 1 : 0)));
+			Vector3 boundary = new Vector3(x + ((stepX > 0) ? 1 : 0),
+										y + ((stepY > 0) ? 1 : 0),
+										z + ((stepZ > 0) ? 1 : 0));
 
 			tMax = new Vector3((boundary.X - ray.Position.X) / ray.Direction.X,
 								(boundary.Y - ray.Position.Y) / ray.Direction.Y,
@@ -225,7 +225,7 @@ namespace BlockLib
 			if (ray.Direction.Y == 0f) tMax.Y = float.PositiveInfinity;
 			if (ray.Direction.Z == 0f) tMax.Z = float.PositiveInfinity;
 
-			tDelta = new Vector3((float)stepX / ray.Direction.X, (float)stepY / ray.Direction.Y, (float)stepZ / ray.Direction.Z);
+			tDelta = new Vector3(stepX / ray.Direction.X, stepY / ray.Direction.Y, stepZ / ray.Direction.Z);
 			if (ray.Direction.X == 0f) tDelta.X = float.PositiveInfinity;
 			if (ray.Direction.Y == 0f) tDelta.Y = float.PositiveInfinity;
 			if (ray.Direction.Z == 0f) tDelta.Z = float.PositiveInfinity;

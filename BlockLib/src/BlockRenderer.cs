@@ -198,8 +198,8 @@ namespace BlockLib
                         // samples, each scaled by alpha so that pixels only partly covered are not
                         // darkened twice.
                         float light = PixUtil.Saturate(
-                            (((float)data.DirectLight) / (shadowSamples * alpha)) +
-                            ((float)data.AmbientLight) / (SamplesSoFar * alpha));
+                            (data.DirectLight / (shadowSamples * alpha)) +
+                            data.AmbientLight / (SamplesSoFar * alpha));
 
                         PixImageGen.SetTexturePixel(ColorData, RenderWidth, x, y,
                             new PixColor(
@@ -218,9 +218,6 @@ namespace BlockLib
         {
             var drawTimer = new Stopwatch();
 
-            // w_orig and w_step are computed but not read below.
-            float w_orig = (-1 + (1f / renderSettings.RenderAA)) / 2;
-            float w_step = 1f / renderSettings.RenderAA;
             SamplesSoFar = 0;
             colorSamples = 0;
             shadowSamples = 0;
@@ -229,7 +226,7 @@ namespace BlockLib
             // Shadow and ray-cast passes run once every shadowStep samples, so cheap AO samples
             // fill the gaps. Example: RenderAA 4 and RenderCastAA 2 give 16/4 = 4, so every fourth
             // sample casts new primary and shadow rays.
-            int shadowStep = (int)Math.Ceiling((float)(renderSettings.RenderAA * renderSettings.RenderAA) / (float)(renderSettings.RenderCastAA * renderSettings.RenderCastAA));
+            int shadowStep = (int)Math.Ceiling((float)(renderSettings.RenderAA * renderSettings.RenderAA) / (renderSettings.RenderCastAA * renderSettings.RenderCastAA));
             int aoStep = shadowStep;
 
             int[] sampleOrder = new int[renderSettings.RenderAA * renderSettings.RenderAA];
@@ -319,13 +316,13 @@ namespace BlockLib
                             int threadNum = i;
                             // Each work item handles the columns where x mod numThreads equals its
                             // index, so no two threads write the same pixel.
-                            ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(obj =>
+                            ThreadPool.QueueUserWorkItem(obj =>
                             {
                                 PixGame.Instance.GameHost.SetProcessorAffinity(threadNum);
                                 DoRenderThread(threadNum, numThreads);
 
                                 waitHandles[threadNum].Set();
-                            }));
+                            });
                         }
                     }
 
@@ -473,7 +470,7 @@ namespace BlockLib
 
                             // Faces turned away from the sun get no direct light and cast no
                             // shadow ray.
-                            float sunPower = (float)(Math.Max(Vector3.Dot(sunDir, surfaceNormal), 0));
+                            float sunPower = Math.Max(Vector3.Dot(sunDir, surfaceNormal), 0);
                             if (sunPower > 0)
                             {
                                 // Any hit toward the sun means the point is shadowed and adds

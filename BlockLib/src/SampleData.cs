@@ -34,9 +34,9 @@ namespace BlockLib
 			YFullOffset = yHalfOffset*2f;
 			// Full offsets span -1..1, so multiplying by pi/2 gives angles in -90..90 degrees for
 			// these direction terms.
-			P1 =  (float)Math.Cos(XFullOffset * (float)(Math.PI / 2.0)) * (float)Math.Sin(YFullOffset * (float)(Math.PI / 2.0));
-			P2 =  (float)Math.Sin(XFullOffset * (float)(Math.PI / 2.0)) * (float)Math.Sin(YFullOffset * (float)(Math.PI / 2.0));
-			P3 =  (float)Math.Cos(YFullOffset * (float)(Math.PI / 2.0));
+			P1 =  (float)Math.Cos(XFullOffset * MathHelper.PiOver2) * (float)Math.Sin(YFullOffset * MathHelper.PiOver2);
+			P2 =  (float)Math.Sin(XFullOffset * MathHelper.PiOver2) * (float)Math.Sin(YFullOffset * MathHelper.PiOver2);
+			P3 =  (float)Math.Cos(YFullOffset * MathHelper.PiOver2);
 			// Half offsets scaled by the sun's size place the sample on the sun's disc around its
 			// center.
 			SunLocation = sun.Center + sun.Right*xHalfOffset*sun.Size + sun.Up*yHalfOffset*sun.Size;

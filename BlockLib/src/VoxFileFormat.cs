@@ -53,7 +53,6 @@ namespace BlockLib
             {
                 using (var reader = new BinaryReader(stream))
                 {
-                    var cubes = new ushort[256 * 256 * 2];
                     PixColor[] rgbaPalette = null;
                     MagicaVoxelData[] data = null;
 
@@ -594,7 +593,7 @@ namespace BlockLib
                         var textureY = quad % samples * sampleSize;
                         // The UV is the cell corner divided by the texture size, giving a value in
                         // 0..1.
-                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4}", (int)v.Position.X, (int)v.Position.Z, (int)v.Position.Y, (float)textureX/(float)textureSize, (float)textureY/(float)textureSize));
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4}", (int)v.Position.X, (int)v.Position.Z, (int)v.Position.Y, (float)textureX / textureSize, (float)textureY / textureSize));
                         vertex++;
                     }
                 }
@@ -877,7 +876,7 @@ namespace BlockLib
                         // corner, using the same layout as ExportTexturedPLYFile.
                         var textureX = quad / samples * sampleSize;
                         var textureY = quad % samples * sampleSize;
-                        writer.Write(string.Format(CultureInfo.InvariantCulture, "{0},{1}", (float)textureX / (float)textureSize, (float)textureY / (float)textureSize));
+                        writer.Write(string.Format(CultureInfo.InvariantCulture, "{0},{1}", (float)textureX / textureSize, (float)textureY / textureSize));
                     }
                 }
 
