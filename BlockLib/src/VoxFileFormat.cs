@@ -635,7 +635,6 @@ namespace BlockLib
                 // Each quad takes sampleSize pixels plus a 1-pixel border on each side. With a 256
                 // texture and 14-pixel samples that is 256/16 = 16 cells per row.
                 var blocksPerTextureSide = textureSize / (sampleSize + 2);
-                var offset = 0;
                 var textureOffset = sampleSize;
                 for (int quad = 0; quad < model.MeshBuilder.NumQuads; quad++)
                 {
